@@ -193,6 +193,9 @@ namespace Bengala.Home
                             return;
                         }
                     }
+                    // End can no longer reach this process, so its handles and pipes are released
+                    // here; else they would build up with every restart.
+                    process.Dispose();
                     Log("Java ended by itself with code " + exitCode);
                     if (exitCode == DoNotRestart)
                     {
