@@ -246,18 +246,18 @@ namespace Bengala.Home
                 }
                 arguments.Add(item.Replace("$APPDIR", appDir).Replace("$DATADIR", dataDir));
             }
-            StringBuilder line2 = new StringBuilder();
+            StringBuilder commandLine = new StringBuilder();
             foreach (string item in arguments)
             {
-                if (line2.Length > 0)
+                if (commandLine.Length > 0)
                 {
-                    line2.Append(' ');
+                    commandLine.Append(' ');
                 }
-                line2.Append(Quote(item));
+                commandLine.Append(Quote(item));
             }
             string temporaryFolder = Path.Combine(dataDir, "tmp");
             Directory.CreateDirectory(temporaryFolder);
-            ProcessStartInfo start = new ProcessStartInfo(javaw, line2.ToString());
+            ProcessStartInfo start = new ProcessStartInfo(javaw, commandLine.ToString());
             start.UseShellExecute = false;
             start.CreateNoWindow = true;
             start.WorkingDirectory = dataDir;
