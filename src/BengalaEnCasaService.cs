@@ -232,7 +232,7 @@ namespace Bengala.Home
 
         private Process Launch()
         {
-            string javaw = Path.Combine(appDir, "runtime\\bin\\java.exe");
+            string javaFile = Path.Combine(appDir, "runtime\\bin\\java.exe");
             string listFile = Path.Combine(appDir, "BengalaEnCasaService.args");
             List<string> arguments = new List<string>();
             foreach (string line in File.ReadAllLines(listFile, Encoding.UTF8))
@@ -257,7 +257,7 @@ namespace Bengala.Home
             }
             string temporaryFolder = Path.Combine(dataDir, "tmp");
             Directory.CreateDirectory(temporaryFolder);
-            ProcessStartInfo start = new ProcessStartInfo(javaw, commandLine.ToString());
+            ProcessStartInfo start = new ProcessStartInfo(javaFile, commandLine.ToString());
             start.UseShellExecute = false;
             start.CreateNoWindow = true;
             start.WorkingDirectory = dataDir;
