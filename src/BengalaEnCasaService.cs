@@ -335,10 +335,10 @@ namespace Bengala.Home
                 try
                 {
                     string logFile = Path.Combine(dataDir, "service.log");
-                    FileInfo old = new FileInfo(logFile);
+                    FileInfo logInfo = new FileInfo(logFile);
                     // Past 512 KB the log becomes service.old.log, replacing the previous one, so
                     // at most two files are kept.
-                    if (old.Exists && old.Length > 512 * 1024)
+                    if (logInfo.Exists && logInfo.Length > 512 * 1024)
                     {
                         string history = Path.Combine(dataDir, "service.old.log");
                         if (File.Exists(history))
